@@ -525,7 +525,7 @@ namespace OfficeExport
             // Closing the embedded workbook before the next chart leaves the data stored in the
             // slide.
             xlChartWorkBook.Close();
-            Marshal.ReleaseComObject(xlChartWorkBook);
+            if (Marshal.IsComObject(xlChartWorkBook)) Marshal.ReleaseComObject(xlChartWorkBook);
         }
 
         /// <summary>
@@ -580,6 +580,7 @@ namespace OfficeExport
             float ppTablePlaceholderHeight = 0;
 
             MSPowerPointEnums.Slide ppSlide = ppSlides.AddSlide(nextSlideIndex, tableLayout);
+            cellFontSize = GetTableCellFontSize(ppSlide, tablePlaceholder);
 
             foreach (MSPowerPointEnums.Shape placeHolderShape in ppSlide.Shapes)
             {
@@ -627,9 +628,9 @@ namespace OfficeExport
                 }
             }
 
-            // Sums the heights of the first tableRowCount rows (header included) as laid out after
+            // Sums the heights of all tableRowCount + 1 rows (header included) as laid out after
             // the text and font changes.
-            if (calculateTableHeight(tableData, tableRowCount) > ppTablePlaceholderHeight)
+            if (calculateTableHeight(tableData, tableRowCount + 1) > ppTablePlaceholderHeight)
             {
                 // The split slides are inserted after this oversized slide, which is then deleted.
                 // They shift up into its place, and the rendered table still serves as the copy
