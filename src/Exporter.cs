@@ -29,8 +29,10 @@ namespace OfficeExport
         public Exporter(String pathToJSONFile, String pathToTemplate, String saveFile)
         {
             this.pathToTemplate = pathToTemplate;
-            StreamReader sr = File.OpenText(pathToJSONFile);
-            this.jsonData = (JArray)JToken.ReadFrom(new JsonTextReader(sr));
+            using (StreamReader sr = File.OpenText(pathToJSONFile))
+            {
+                this.jsonData = (JArray)JToken.ReadFrom(new JsonTextReader(sr));
+            }
             this.saveFile = saveFile;
         }
 
@@ -64,203 +66,209 @@ namespace OfficeExport
 
             Console.WriteLine("Presentation template opened");
 
-            //Access slides within the presentation for writing
-            MSPowerPointEnums.Slides ppSlides = ppPresenatation.Slides;
-            // The template's first slide is removed, so the deck holds only template slides after
-            // it plus generated ones. This assumes the template has at least one slide.
-            ppSlides[1].Delete();
-            MSPowerPointEnums.Slide ppSlide;
-
-            // Layouts are found by exact name on the slide master. A missing layout gives null,
-            // and every metric needing it is skipped silently in the switch below.
-            MSPowerPointEnums.CustomLayout deckLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaDeck");
-            // Maps each text placeholder's prompt text on the layout to its position, size and
-            // type. Slides built from the layout are matched against this map later.
-            Dictionary<string, ShapeLocation> deckPlaceholders = GetPlaceholderShapeDictionary(deckLayout);
-            MSPowerPointEnums.CustomLayout chartLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaChart");
-            Dictionary<string, ShapeLocation> chartPlaceholders = GetPlaceholderShapeDictionary(chartLayout);
-            MSPowerPointEnums.CustomLayout tableLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaTable");
-            Dictionary<string, ShapeLocation> tablePlaceholders = GetPlaceholderShapeDictionary(tableLayout);
-            //Write data to those slides
-
-            slideCount = ppSlides.Count;
-            for (int i = 0; i < this.jsonData.Count; i++)
+            // The presentation is closed and PowerPoint quit even when a metric fails.
+            try
             {
-                var metric = (JObject)jsonData.ElementAt(i);
+                //Access slides within the presentation for writing
+                MSPowerPointEnums.Slides ppSlides = ppPresenatation.Slides;
+                // The template's first slide is removed, so the deck holds only template slides after
+                // it plus generated ones. This assumes the template has at least one slide.
+                ppSlides[1].Delete();
+                MSPowerPointEnums.Slide ppSlide;
 
-                string metricType = (string)metric["type"];
-                JObject placeholderValues = (JObject)metric["placeholders"];
+                // Layouts are found by exact name on the slide master. A missing layout gives null,
+                // and every metric needing it is skipped silently in the switch below.
+                MSPowerPointEnums.CustomLayout deckLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaDeck");
+                // Maps each text placeholder's prompt text on the layout to its position, size and
+                // type. Slides built from the layout are matched against this map later.
+                Dictionary<string, ShapeLocation> deckPlaceholders = GetPlaceholderShapeDictionary(deckLayout);
+                MSPowerPointEnums.CustomLayout chartLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaChart");
+                Dictionary<string, ShapeLocation> chartPlaceholders = GetPlaceholderShapeDictionary(chartLayout);
+                MSPowerPointEnums.CustomLayout tableLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaTable");
+                Dictionary<string, ShapeLocation> tablePlaceholders = GetPlaceholderShapeDictionary(tableLayout);
+                //Write data to those slides
 
-                // Unknown metric types fall through the switch and produce no slide.
-                switch (metricType)
+                slideCount = ppSlides.Count;
+                for (int i = 0; i < this.jsonData.Count; i++)
                 {
-                    case "deck":
-                        if (deckLayout == null)
-                        {
-                            break;
-                        }
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, deckLayout);
-                        SearchAndReplacePlacholderText(ppSlide, deckPlaceholders, placeholderValues);
-                        break;
+                    var metric = (JObject)jsonData.ElementAt(i);
 
-                    case "png":
-                        String dataFromDB = (String)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        // The footer is switched on for every chart and image slide; deck and
-                        // table slides keep the layout's setting.
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateImageForPowerPointSlide(ppSlide, dataFromDB);
-                        break;
+                    string metricType = (string)metric["type"];
+                    JObject placeholderValues = (JObject)metric["placeholders"];
 
-                    case "radarChart":
-                        JArray radarChartData = (JArray)metric["data"];
-                        if (chartLayout == null)
+                    // Unknown metric types fall through the switch and produce no slide.
+                    switch (metricType)
+                    {
+                        case "deck":
+                            if (deckLayout == null)
+                            {
+                                break;
+                            }
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, deckLayout);
+                            SearchAndReplacePlacholderText(ppSlide, deckPlaceholders, placeholderValues);
                             break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, radarChartData, MSOfficeEnums.XlChartType.xlRadar);
-                        break;
 
-                    case "columnChart":
-                        JArray columnChartData = (JArray)metric["data"];
-                        if (chartLayout == null)
+                        case "png":
+                            String dataFromDB = (String)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            // The footer is switched on for every chart and image slide; deck and
+                            // table slides keep the layout's setting.
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateImageForPowerPointSlide(ppSlide, dataFromDB);
                             break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, columnChartData, MSOfficeEnums.XlChartType.xlColumnClustered);
-                        break;
 
-                    case "lineChartWithCategories":
-                    case "lineChart":
-                        JArray lineChartData = (JArray)metric["data"];
-                        if (chartLayout == null)
+                        case "radarChart":
+                            JArray radarChartData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, radarChartData, MSOfficeEnums.XlChartType.xlRadar);
                             break;
-                        slideCount += 1;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, lineChartData, MSOfficeEnums.XlChartType.xlLine);
-                        break;
-                    case "pieChart":
-                        JArray pieChartData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, pieChartData, MSOfficeEnums.XlChartType.xlPie);
-                        break;
-                    case "stackedAreaChart":
-                        JArray stackedAreaData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, stackedAreaData, MSOfficeEnums.XlChartType.xlAreaStacked);
-                        break;
-                    case "stackedAreaPercentChart":
-                        JArray stackedAreaPercentData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, stackedAreaPercentData, MSOfficeEnums.XlChartType.xlAreaStacked100);
-                        break;
-                    case "bubbleChart":
-                        JArray bubbleChartData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateBubbleChartForPowerPointSlide(ppSlide, bubbleChartData);
-                        break;
-                    case "stackedColumnChart":
-                        JArray stackedColumnData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, stackedColumnData, MSOfficeEnums.XlChartType.xlColumnStacked);
-                        break;
-                    case "stackedColumnPercentChart":
-                        JArray stackedColumnPercentData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, stackedColumnPercentData, MSOfficeEnums.XlChartType.xlColumnStacked100);
-                        break;
-                    case "barChart":
-                        JArray barChartData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, barChartData, MSOfficeEnums.XlChartType.xlBarClustered);
-                        break;
-                    case "stackedBarChart":
-                        JArray stackedBarData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, stackedBarData, MSOfficeEnums.XlChartType.xlBarStacked);
-                        break;
-                    case "stackedBarPercentChart":
-                        JArray stackedBarPercentData = (JArray)metric["data"];
-                        if (chartLayout == null)
-                            break;
-                        slideCount++;
-                        ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
-                        ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
-                        SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
-                        CreateChartForPowerPointSlide(ppSlide, stackedBarPercentData, MSOfficeEnums.XlChartType.xlBarStacked100);
-                        break;
 
-                    case "table":
-                        JArray tableData = (JArray)metric["data"];
-                        // Each column entry must carry "id", "title" and "width". Width is a
-                        // fraction of the table width.
-                        JArray columnData = (JArray)metric["metaData"]["columns"];
-                        if (tableLayout != null)
-                            CreateTable(ppSlides, tableLayout, columnData, tableData, tablePlaceholders, placeholderValues);
-                        break;
+                        case "columnChart":
+                            JArray columnChartData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, columnChartData, MSOfficeEnums.XlChartType.xlColumnClustered);
+                            break;
+
+                        case "lineChartWithCategories":
+                        case "lineChart":
+                            JArray lineChartData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount += 1;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, lineChartData, MSOfficeEnums.XlChartType.xlLine);
+                            break;
+                        case "pieChart":
+                            JArray pieChartData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, pieChartData, MSOfficeEnums.XlChartType.xlPie);
+                            break;
+                        case "stackedAreaChart":
+                            JArray stackedAreaData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, stackedAreaData, MSOfficeEnums.XlChartType.xlAreaStacked);
+                            break;
+                        case "stackedAreaPercentChart":
+                            JArray stackedAreaPercentData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, stackedAreaPercentData, MSOfficeEnums.XlChartType.xlAreaStacked100);
+                            break;
+                        case "bubbleChart":
+                            JArray bubbleChartData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateBubbleChartForPowerPointSlide(ppSlide, bubbleChartData);
+                            break;
+                        case "stackedColumnChart":
+                            JArray stackedColumnData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, stackedColumnData, MSOfficeEnums.XlChartType.xlColumnStacked);
+                            break;
+                        case "stackedColumnPercentChart":
+                            JArray stackedColumnPercentData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, stackedColumnPercentData, MSOfficeEnums.XlChartType.xlColumnStacked100);
+                            break;
+                        case "barChart":
+                            JArray barChartData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, barChartData, MSOfficeEnums.XlChartType.xlBarClustered);
+                            break;
+                        case "stackedBarChart":
+                            JArray stackedBarData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, stackedBarData, MSOfficeEnums.XlChartType.xlBarStacked);
+                            break;
+                        case "stackedBarPercentChart":
+                            JArray stackedBarPercentData = (JArray)metric["data"];
+                            if (chartLayout == null)
+                                break;
+                            slideCount++;
+                            ppSlide = ppSlides.AddSlide(slideCount, chartLayout);
+                            ppSlide.HeadersFooters.Footer.Visible = MSOfficeEnums.MsoTriState.msoTrue;
+                            SearchAndReplacePlacholderText(ppSlide, chartPlaceholders, placeholderValues);
+                            CreateChartForPowerPointSlide(ppSlide, stackedBarPercentData, MSOfficeEnums.XlChartType.xlBarStacked100);
+                            break;
+
+                        case "table":
+                            JArray tableData = (JArray)metric["data"];
+                            // Each column entry must carry "id", "title" and "width". Width is a
+                            // fraction of the table width.
+                            JArray columnData = (JArray)metric["metaData"]["columns"];
+                            if (tableLayout != null)
+                                CreateTable(ppSlides, tableLayout, columnData, tableData, tablePlaceholders, placeholderValues);
+                            break;
+                    }
                 }
+
+                // Forces finalization of released COM wrappers before saving, so that Office objects
+                // from the chart workbooks are let go first.
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+
+                ppPresenatation.SaveAs(saveFile, MSPowerPointEnums.PpSaveAsFileType.ppSaveAsDefault, MSOfficeEnums.MsoTriState.msoTrue);
             }
-
-            // Forces finalization of released COM wrappers before saving, so that Office objects
-            // from the chart workbooks are let go first.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-
-            ppPresenatation.SaveAs(saveFile, MSPowerPointEnums.PpSaveAsFileType.ppSaveAsDefault, MSOfficeEnums.MsoTriState.msoTrue);
-
-            ppPresenatation.Close();
-            powerpointapp.Quit();
+            finally
+            {
+                ppPresenatation.Close();
+                powerpointapp.Quit();
+            }
         }
 
         private MSPowerPointEnums.CustomLayout FindObnoliaCustomLayouts(MSPowerPointEnums.CustomLayouts customLayouts, String layoutName)
@@ -545,8 +553,10 @@ namespace OfficeExport
 
             using (MemoryStream ms = new MemoryStream(imageBytes))
             {
-                System.Drawing.Image image = System.Drawing.Image.FromStream(ms);
-                image.Save(tempFile, System.Drawing.Imaging.ImageFormat.Png);
+                using (System.Drawing.Image image = System.Drawing.Image.FromStream(ms))
+                {
+                    image.Save(tempFile, System.Drawing.Imaging.ImageFormat.Png);
+                }
             }
 
             // The picture takes the bounds of the first chart placeholder on the slide. Without
@@ -556,11 +566,12 @@ namespace OfficeExport
                 if (placeHolderShape.PlaceholderFormat.Type.Equals(MSPowerPointEnums.PpPlaceholderType.ppPlaceholderChart))
                 {
                     // LinkToFile false and SaveWithDocument true embed the image in the deck, so
-                    // the temp file is not needed after saving.
+                    // the temp file is not needed once the picture is added.
                     MSPowerPointEnums.Shape pptPicture = ppSlide.Shapes.AddPicture2(tempFile, MSOfficeEnums.MsoTriState.msoFalse, MSOfficeEnums.MsoTriState.msoTrue, placeHolderShape.Left, placeHolderShape.Top, placeHolderShape.Width, placeHolderShape.Height, MSOfficeEnums.MsoPictureCompress.msoPictureCompressDocDefault);
                     break;
                 }
             }
+            File.Delete(tempFile);
         }
 
         /// <summary>
@@ -839,6 +850,18 @@ namespace OfficeExport
                     int end = textRange.Text.IndexOf("</i>");
                     textRange.Text = textRange.Text.Remove(end, 4);
                     italicTextArr.Add(new int[] { start + 1, end - start });
+                    // Bold spans were measured with these italic tags still in the text: a tag
+                    // before a span moves it left, and a tag inside it shortens it.
+                    foreach (int[] bold in boldTextArr)
+                    {
+                        foreach (int[] tag in new[] { new[] { start, 3 }, new[] { end, 4 } })
+                        {
+                            if (tag[0] < bold[0] - 1)
+                                bold[0] -= tag[1];
+                            else if (tag[0] < bold[0] - 1 + bold[1])
+                                bold[1] -= tag[1];
+                        }
+                    }
                 }
                 else
                 {
