@@ -78,13 +78,13 @@ namespace OfficeExport
 
                 // Layouts are found by exact name on the slide master. A missing layout gives null,
                 // and every metric needing it is skipped silently in the switch below.
-                MSPowerPointEnums.CustomLayout deckLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaDeck");
+                MSPowerPointEnums.CustomLayout deckLayout = FindObnoliaCustomLayout(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaDeck");
                 // Maps each text placeholder's prompt text on the layout to its position, size and
                 // type. Slides built from the layout are matched against this map later.
                 Dictionary<string, ShapeLocation> deckPlaceholders = GetPlaceholderShapeDictionary(deckLayout);
-                MSPowerPointEnums.CustomLayout chartLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaChart");
+                MSPowerPointEnums.CustomLayout chartLayout = FindObnoliaCustomLayout(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaChart");
                 Dictionary<string, ShapeLocation> chartPlaceholders = GetPlaceholderShapeDictionary(chartLayout);
-                MSPowerPointEnums.CustomLayout tableLayout = FindObnoliaCustomLayouts(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaTable");
+                MSPowerPointEnums.CustomLayout tableLayout = FindObnoliaCustomLayout(ppPresenatation.SlideMaster.CustomLayouts, "obnoliaTable");
                 Dictionary<string, ShapeLocation> tablePlaceholders = GetPlaceholderShapeDictionary(tableLayout);
                 //Write data to those slides
 
@@ -271,7 +271,7 @@ namespace OfficeExport
             }
         }
 
-        private MSPowerPointEnums.CustomLayout FindObnoliaCustomLayouts(MSPowerPointEnums.CustomLayouts customLayouts, String layoutName)
+        private MSPowerPointEnums.CustomLayout FindObnoliaCustomLayout(MSPowerPointEnums.CustomLayouts customLayouts, String layoutName)
         {
             foreach (MSPowerPointEnums.CustomLayout customLayout in customLayouts)
             {
@@ -293,7 +293,7 @@ namespace OfficeExport
             {
                 return null;
             }
-            Dictionary<String, ShapeLocation> chartPlaceholders = new Dictionary<string, ShapeLocation>();
+            Dictionary<String, ShapeLocation> layoutPlaceholders = new Dictionary<string, ShapeLocation>();
             foreach (MSPowerPointEnums.Shape shape in customLayout.Shapes)
             {
                 // Only shapes that already show text become keys. The key is the prompt text
@@ -302,9 +302,9 @@ namespace OfficeExport
                 if (shape.HasTextFrame == MSOfficeEnums.MsoTriState.msoTrue && shape.TextFrame.HasText == MSOfficeEnums.MsoTriState.msoTrue)
                 {
                     // On duplicate prompt text the first shape wins and later shapes are ignored.
-                    if (!chartPlaceholders.ContainsKey(shape.TextFrame.TextRange.Text))
+                    if (!layoutPlaceholders.ContainsKey(shape.TextFrame.TextRange.Text))
                     {
-                        chartPlaceholders.Add(shape.TextFrame.TextRange.Text, new ShapeLocation
+                        layoutPlaceholders.Add(shape.TextFrame.TextRange.Text, new ShapeLocation
                         {
                             Top = shape.Top,
                             Left = shape.Left,
@@ -319,7 +319,7 @@ namespace OfficeExport
                     }
                 }
             }
-            return chartPlaceholders;
+            return layoutPlaceholders;
         }
 
         /// <summary>
@@ -327,15 +327,15 @@ namespace OfficeExport
         /// prompt text. Keys without a match are ignored, and layout placeholders without a JSON
         /// value keep their prompt.
         /// </summary>
-        private void SearchAndReplacePlacholderText(MSPowerPointEnums.Slide ppSlide, Dictionary<String, ShapeLocation> chartPlaceholders, JObject placeholders)
+        private void SearchAndReplacePlacholderText(MSPowerPointEnums.Slide ppSlide, Dictionary<String, ShapeLocation> layoutPlaceholders, JObject placeholders)
         {
             foreach (KeyValuePair<string, JToken> placeholder in placeholders)
             {
-                if (chartPlaceholders.ContainsKey(placeholder.Key))
+                if (layoutPlaceholders.ContainsKey(placeholder.Key))
                 {
                     foreach (MSPowerPointEnums.Shape shape in ppSlide.Shapes)
                     {
-                        ShapeLocation shapeInfo = chartPlaceholders[placeholder.Key];
+                        ShapeLocation shapeInfo = layoutPlaceholders[placeholder.Key];
                         // Slide shapes are tied to layout placeholders by identical top, left,
                         // width, height and shape type, not by name. A placeholder moved on the
                         // slide no longer matches, and two shapes with the same geometry would
@@ -358,31 +358,31 @@ namespace OfficeExport
         /// </summary>
         private void CreateBubbleChartForPowerPointSlide(MSPowerPointEnums.Slide ppSlide, JArray data)
         {
-            MSPowerPointEnums.Shape pptChart = ppSlide.Shapes.AddChart2(chartType: MSOfficeEnums.XlChartType.xlBubble);
-            MSPowerPointEnums.Chart pptLineChart = pptChart.Chart;
-            pptLineChart.HasTitle = true;
-            MSPowerPointEnums.ChartData xlChartData = pptLineChart.ChartData;
-            MSPowerPointEnums.SeriesCollection seriesCollection = pptLineChart.SeriesCollection();
+            MSPowerPointEnums.Shape pptChartShape = ppSlide.Shapes.AddChart2(chartType: MSOfficeEnums.XlChartType.xlBubble);
+            MSPowerPointEnums.Chart pptChart = pptChartShape.Chart;
+            pptChart.HasTitle = true;
+            MSPowerPointEnums.ChartData xlChartData = pptChart.ChartData;
+            MSPowerPointEnums.SeriesCollection seriesCollection = pptChart.SeriesCollection();
 
             MSExcelEnums.Workbook xlChartWorkBook = xlChartData.Workbook;
             xlChartWorkBook.Application.DisplayAlerts = false;
             xlChartWorkBook.Application.ScreenUpdating = false;
 
-            MSExcelEnums.Worksheet xlLineChartWorkSheet = xlChartWorkBook.Worksheets[1];
+            MSExcelEnums.Worksheet xlChartWorkSheet = xlChartWorkBook.Worksheets[1];
 
             int i = 0;
             Boolean titleLabelFlag = true;
-            xlLineChartWorkSheet.Cells.Clear();
+            xlChartWorkSheet.Cells.Clear();
 
             // The first series starts at sheet row 4, so sheet rows 1 to 3 (JSON rows 2 to 4) hold
             // the series label, the empty separator and one row that is not plotted.
-            MSExcelEnums.Range labelCell = xlLineChartWorkSheet.Cells[4, 1];
-            MSExcelEnums.Range counCell = xlLineChartWorkSheet.Cells[4, 2];
-            MSExcelEnums.Range scoreCell = xlLineChartWorkSheet.Cells[4, 3];
+            MSExcelEnums.Range labelCell = xlChartWorkSheet.Cells[4, 1];
+            MSExcelEnums.Range counCell = xlChartWorkSheet.Cells[4, 2];
+            MSExcelEnums.Range scoreCell = xlChartWorkSheet.Cells[4, 3];
             MSExcelEnums.Range labelEndCell, counEndCell, scoreEndCell;
             // Series 1 is the series created with the chart. Later series are added by NewSeries
             // after each closing empty row.
-            MSPowerPointEnums.Series dataSeries = pptLineChart.SeriesCollection(1);
+            MSPowerPointEnums.Series dataSeries = pptChart.SeriesCollection(1);
             for (int row = 0; row < data.Count; row++)
             {
                 // Rows 0 and 1 of the bubble data never reach the sheet.
@@ -392,7 +392,7 @@ namespace OfficeExport
                     i = dataRow.Count;
                     for (int col = 0; col < i; col++)
                     {
-                        xlLineChartWorkSheet.Cells[row - 1, col + 1].Value = dataRow[col].ToString();
+                        xlChartWorkSheet.Cells[row - 1, col + 1].Value = dataRow[col].ToString();
                     }
                     // An empty row writes no cells, so it shows up in the sheet as a blank row.
                     if (i == 0)
@@ -400,27 +400,27 @@ namespace OfficeExport
                         if (titleLabelFlag)
                         {
                             titleLabelFlag = false;
-                            MSExcelEnums.Range labelTitleCell = xlLineChartWorkSheet.Cells[row - 2, 1];
+                            MSExcelEnums.Range labelTitleCell = xlChartWorkSheet.Cells[row - 2, 1];
                             dataSeries.Name = labelTitleCell.Value;
                         }
                         else
                         {
                             titleLabelFlag = true;
-                            labelEndCell = xlLineChartWorkSheet.Cells[row - 2, 1];
-                            counEndCell = xlLineChartWorkSheet.Cells[row - 2, 2];
-                            scoreEndCell = xlLineChartWorkSheet.Cells[row - 2, 3];
+                            labelEndCell = xlChartWorkSheet.Cells[row - 2, 1];
+                            counEndCell = xlChartWorkSheet.Cells[row - 2, 2];
+                            scoreEndCell = xlChartWorkSheet.Cells[row - 2, 3];
 
-                            dataSeries.XValues = xlLineChartWorkSheet.Name + "!" + xlLineChartWorkSheet.get_Range(labelCell, labelEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
-                            dataSeries.Values = xlLineChartWorkSheet.Name + "!" + xlLineChartWorkSheet.get_Range(counCell, counEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
-                            dataSeries.BubbleSizes = xlLineChartWorkSheet.Name + "!" + xlLineChartWorkSheet.get_Range(scoreCell, scoreEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
+                            dataSeries.XValues = xlChartWorkSheet.Name + "!" + xlChartWorkSheet.get_Range(labelCell, labelEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
+                            dataSeries.Values = xlChartWorkSheet.Name + "!" + xlChartWorkSheet.get_Range(counCell, counEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
+                            dataSeries.BubbleSizes = xlChartWorkSheet.Name + "!" + xlChartWorkSheet.get_Range(scoreCell, scoreEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
 
                             
                             // The next series starts three sheet rows below this separator,
                             // skipping its label row, the empty separator and one more row,
                             // matching the start at row 4 for the first series.
-                            labelCell = xlLineChartWorkSheet.Cells[row + 3, 1];
-                            counCell = xlLineChartWorkSheet.Cells[row + 3, 2];
-                            scoreCell = xlLineChartWorkSheet.Cells[row + 3, 3];
+                            labelCell = xlChartWorkSheet.Cells[row + 3, 1];
+                            counCell = xlChartWorkSheet.Cells[row + 3, 2];
+                            scoreCell = xlChartWorkSheet.Cells[row + 3, 3];
                             // A new series is opened in advance. If the data ends right after a
                             // separator, this series is left without ranges.
                             dataSeries = seriesCollection.NewSeries();
@@ -428,30 +428,30 @@ namespace OfficeExport
                     }
                     else if (row + 1 == data.Count)
                     {
-                        labelEndCell = xlLineChartWorkSheet.Cells[row - 1, 1];
-                        counEndCell = xlLineChartWorkSheet.Cells[row - 1, 2];
-                        scoreEndCell = xlLineChartWorkSheet.Cells[row - 1, 3];
+                        labelEndCell = xlChartWorkSheet.Cells[row - 1, 1];
+                        counEndCell = xlChartWorkSheet.Cells[row - 1, 2];
+                        scoreEndCell = xlChartWorkSheet.Cells[row - 1, 3];
 
-                        dataSeries.XValues = xlLineChartWorkSheet.Name + "!" + xlLineChartWorkSheet.get_Range(labelCell, labelEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
-                        dataSeries.Values = xlLineChartWorkSheet.Name + "!" + xlLineChartWorkSheet.get_Range(counCell, counEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
-                        dataSeries.BubbleSizes = xlLineChartWorkSheet.Name + "!" + xlLineChartWorkSheet.get_Range(scoreCell, scoreEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
+                        dataSeries.XValues = xlChartWorkSheet.Name + "!" + xlChartWorkSheet.get_Range(labelCell, labelEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
+                        dataSeries.Values = xlChartWorkSheet.Name + "!" + xlChartWorkSheet.get_Range(counCell, counEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
+                        dataSeries.BubbleSizes = xlChartWorkSheet.Name + "!" + xlChartWorkSheet.get_Range(scoreCell, scoreEndCell).Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1];
                     }
                 }
             }
             // Bubbles are drawn at half their default size.
-            pptLineChart.ChartGroups(1).BubbleScale = 50;
-            MSPowerPointEnums.Axis axis = pptLineChart.Axes(MSPowerPointEnums.XlAxisType.xlValue, MSPowerPointEnums.XlAxisGroup.xlPrimary);
+            pptChart.ChartGroups(1).BubbleScale = 50;
+            MSPowerPointEnums.Axis axis = pptChart.Axes(MSPowerPointEnums.XlAxisType.xlValue, MSPowerPointEnums.XlAxisGroup.xlPrimary);
             axis.MinimumScale = 0;
             // Both axes start at 0 and step by 1, which suits small integer counts and packs ticks
             // tightly for larger ranges.
             axis.MajorUnit = 1;
-            MSPowerPointEnums.Axis axis1 = pptLineChart.Axes(MSPowerPointEnums.XlAxisType.xlCategory, MSPowerPointEnums.XlAxisGroup.xlPrimary);
+            MSPowerPointEnums.Axis axis1 = pptChart.Axes(MSPowerPointEnums.XlAxisType.xlCategory, MSPowerPointEnums.XlAxisGroup.xlPrimary);
             axis1.MinimumScale = 0;
             axis1.MajorUnit = 1;
 
             dataSeries.Select();
-            pptLineChart.Refresh();
-            pptLineChart.ChartTitle.Delete();
+            pptChart.Refresh();
+            pptChart.ChartTitle.Delete();
 
             GC.Collect();
             GC.WaitForPendingFinalizers();
@@ -474,25 +474,25 @@ namespace OfficeExport
         /// </summary>
         private void CreateChartForPowerPointSlide(MSPowerPointEnums.Slide ppSlide, JArray data, MSOfficeEnums.XlChartType chartType)
         {
-            MSPowerPointEnums.Shape pptChart = ppSlide.Shapes.AddChart2(chartType: chartType);
-            MSPowerPointEnums.Chart pptLineChart = pptChart.Chart;
-            pptLineChart.HasTitle = true;
-            MSPowerPointEnums.ChartData xlChartData = pptLineChart.ChartData;
+            MSPowerPointEnums.Shape pptChartShape = ppSlide.Shapes.AddChart2(chartType: chartType);
+            MSPowerPointEnums.Chart pptChart = pptChartShape.Chart;
+            pptChart.HasTitle = true;
+            MSPowerPointEnums.ChartData xlChartData = pptChart.ChartData;
 
             MSExcelEnums.Workbook xlChartWorkBook = xlChartData.Workbook;
             xlChartWorkBook.Application.DisplayAlerts = false;
             xlChartWorkBook.Application.ScreenUpdating = false;
 
-            MSExcelEnums.Worksheet xlLineChartWorkSheet = xlChartWorkBook.Worksheets[1];
-            xlLineChartWorkSheet.Cells.Clear();
+            MSExcelEnums.Worksheet xlChartWorkSheet = xlChartWorkBook.Worksheets[1];
+            xlChartWorkSheet.Cells.Clear();
 
             SheetData sData = CreateSheetDataFromJArray(data);
 
-            MSExcelEnums.Range rangeUpperLeft = xlLineChartWorkSheet.Cells[1, 1];
+            MSExcelEnums.Range rangeUpperLeft = xlChartWorkSheet.Cells[1, 1];
             // With an empty sheet (Height or Width 0) this asks for Cells[0, …], which Excel
             // rejects.
-            MSExcelEnums.Range rangeBottomRight = xlLineChartWorkSheet.Cells[sData.Height, sData.Width];
-            MSExcelEnums.Range pptSheetData = xlLineChartWorkSheet.get_Range(rangeUpperLeft, rangeBottomRight);
+            MSExcelEnums.Range rangeBottomRight = xlChartWorkSheet.Cells[sData.Height, sData.Width];
+            MSExcelEnums.Range pptSheetData = xlChartWorkSheet.get_Range(rangeUpperLeft, rangeBottomRight);
             // Writes the whole 2-D array in one COM call rather than cell by cell.
             pptSheetData.Value2 = sData.Data;
 
@@ -500,30 +500,30 @@ namespace OfficeExport
             // read one series per column.
             if (chartType == MSOfficeEnums.XlChartType.xlPie)
             {
-                pptLineChart.SetSourceData(xlLineChartWorkSheet.Name + "!" + pptSheetData.Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1], MSOfficeEnums.XlRowCol.xlRows);
+                pptChart.SetSourceData(xlChartWorkSheet.Name + "!" + pptSheetData.Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1], MSOfficeEnums.XlRowCol.xlRows);
             }
             else
             {
-                pptLineChart.SetSourceData(xlLineChartWorkSheet.Name + "!" + pptSheetData.Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1], MSOfficeEnums.XlRowCol.xlColumns);
+                pptChart.SetSourceData(xlChartWorkSheet.Name + "!" + pptSheetData.Address[Type.Missing, Type.Missing, MSExcelEnums.XlReferenceStyle.xlA1], MSOfficeEnums.XlRowCol.xlColumns);
             }
             // HasTitle was set to true above so that the title object exists and can then be
             // deleted.
-            if (pptLineChart.HasTitle)
+            if (pptChart.HasTitle)
             {
                 try
                 {
-                    pptLineChart.ChartTitle.Delete();
+                    pptChart.ChartTitle.Delete();
                 }
                 catch (Exception)
                 {
                     // The ChartTitle.Delete() throws exception some times but still able to delete the title. Its a work around solution
                 }
             }
-            pptLineChart.Refresh();
+            pptChart.Refresh();
             // The legend goes to the bottom only when the chart has one.
-            if (pptLineChart.HasLegend)
+            if (pptChart.HasLegend)
             {
-                pptLineChart.Legend.Position = MSPowerPointEnums.XlLegendPosition.xlLegendPositionBottom;
+                pptChart.Legend.Position = MSPowerPointEnums.XlLegendPosition.xlLegendPositionBottom;
             }
 
 
@@ -773,16 +773,16 @@ namespace OfficeExport
         /// placeholder on each of the n slides from startSlide on. Does nothing if the layout has
         /// no such placeholder.
         /// </summary>
-        private void AddSlideNumberToSlides(MSPowerPointEnums.Slides slides, Dictionary<String, ShapeLocation> chartPlaceholders, int startSlide, int tableSlideCount)
+        private void AddSlideNumberToSlides(MSPowerPointEnums.Slides slides, Dictionary<String, ShapeLocation> layoutPlaceholders, int startSlide, int tableSlideCount)
         {
             for(int i = 1; i <= tableSlideCount; i++)
             {
                 MSPowerPointEnums.Slide curntSide = slides._Index(startSlide - 1 + i);
-                if (chartPlaceholders.ContainsKey("metricName"))
+                if (layoutPlaceholders.ContainsKey("metricName"))
                 {
                     foreach (MSPowerPointEnums.Shape shape in curntSide.Shapes)
                     {
-                        ShapeLocation shapeInfo = chartPlaceholders["metricName"];
+                        ShapeLocation shapeInfo = layoutPlaceholders["metricName"];
                         if (shapeInfo.Top == shape.Top && shapeInfo.Left == shape.Left && shapeInfo.Height == shape.Height && shapeInfo.Width == shape.Width && shapeInfo.Type == shape.Type)
                         {
                             shape.TextFrame.TextRange.Text = shape.TextFrame.TextRange.Text + " - " + i.ToString() + " of " + tableSlideCount;
@@ -796,14 +796,14 @@ namespace OfficeExport
         /// Returns the font size stored for the layout's "tablePlaceholder" shape when a slide
         /// shape matches its geometry, otherwise 10.
         /// </summary>
-        private float GetTableCellFontSize(MSPowerPointEnums.Slide slide, Dictionary<String, ShapeLocation> chartPlaceholders)
+        private float GetTableCellFontSize(MSPowerPointEnums.Slide slide, Dictionary<String, ShapeLocation> layoutPlaceholders)
         {
             float fontSize = 10;
             foreach (MSPowerPointEnums.Shape shape in slide.Shapes)
             {
-                if (chartPlaceholders.ContainsKey("tablePlaceholder"))
+                if (layoutPlaceholders.ContainsKey("tablePlaceholder"))
                 {
-                    ShapeLocation shapeInfo = chartPlaceholders["tablePlaceholder"];
+                    ShapeLocation shapeInfo = layoutPlaceholders["tablePlaceholder"];
                     if (shapeInfo.Top == shape.Top && shapeInfo.Left == shape.Left && shapeInfo.Height == shape.Height && shapeInfo.Width == shape.Width && shapeInfo.Type == shape.Type)
                     {
                         fontSize = shapeInfo.FontSize;
