@@ -567,7 +567,7 @@ namespace OfficeExport
                 {
                     // LinkToFile false and SaveWithDocument true embed the image in the deck, so
                     // the temp file is not needed once the picture is added.
-                    MSPowerPointEnums.Shape pptPicture = ppSlide.Shapes.AddPicture2(tempFile, MSOfficeEnums.MsoTriState.msoFalse, MSOfficeEnums.MsoTriState.msoTrue, placeHolderShape.Left, placeHolderShape.Top, placeHolderShape.Width, placeHolderShape.Height, MSOfficeEnums.MsoPictureCompress.msoPictureCompressDocDefault);
+                    ppSlide.Shapes.AddPicture2(tempFile, MSOfficeEnums.MsoTriState.msoFalse, MSOfficeEnums.MsoTriState.msoTrue, placeHolderShape.Left, placeHolderShape.Top, placeHolderShape.Width, placeHolderShape.Height, MSOfficeEnums.MsoPictureCompress.msoPictureCompressDocDefault);
                     break;
                 }
             }
@@ -617,7 +617,7 @@ namespace OfficeExport
                 // Width is a fraction of the default table width; for example 0.25 × 600 gives 150
                 // points. Fractions that do not add up to 1 make the table narrower or wider than
                 // the default.
-                float colWidth = (float)((float)columns[i]["width"] * tableWidth);
+                float colWidth = (float)columns[i]["width"] * tableWidth;
                 col.Width = colWidth;
                 tableData.Cell(1, i + 1).Shape.TextFrame.TextRange.Font.Size = cellFontSize;
                 tableData.Cell(1, i + 1).Shape.TextFrame.TextRange.Text = columns[i]["title"].ToString();
@@ -672,7 +672,6 @@ namespace OfficeExport
             MSPowerPointEnums.Slide ppSlide = ppSlides.AddSlide(nextSlideIndex, tableLayout);
             MSPowerPointEnums.Shape tableShape = ppSlide.Shapes.AddTable(1, tableColumnCount);
             MSPowerPointEnums.Table curSlideTable = tableShape.Table;
-            var curSlideTableColumns = curSlideTable.Columns;
             float curSlideTblWight;
 
             SearchAndReplacePlacholderText(ppSlide, tablePlaceholder, placeholders);
@@ -681,7 +680,7 @@ namespace OfficeExport
             curSlideTblWight = tableShape.Width;
             for (int i_curSlideTableColumn = 1; i_curSlideTableColumn <= tableColumnCount; i_curSlideTableColumn++)
             {
-                float colWidth = (float)((float)columns[i_curSlideTableColumn - 1]["width"] * curSlideTblWight);
+                float colWidth = (float)columns[i_curSlideTableColumn - 1]["width"] * curSlideTblWight;
                 curSlideTable.Columns[i_curSlideTableColumn].Width = colWidth;
 
                 // Text goes through the clipboard so that bold, italic and size survive. This
@@ -713,7 +712,6 @@ namespace OfficeExport
                     ppSlide = ppSlides.AddSlide(nextSlideIndex, tableLayout);
                     tableShape = ppSlide.Shapes.AddTable(1, tableColumnCount);
                     curSlideTable = tableShape.Table;
-                    curSlideTableColumns = curSlideTable.Columns;
 
                     SearchAndReplacePlacholderText(ppSlide, tablePlaceholder, placeholders);
 
@@ -722,7 +720,7 @@ namespace OfficeExport
                     //Fix column widths
                     for (int i_curSlideTableColumn = 1; i_curSlideTableColumn <= tableColumnCount; i_curSlideTableColumn++)
                     {
-                        float colWidth = (float)((float)columns[i_curSlideTableColumn - 1]["width"] * curSlideTblWight);
+                        float colWidth = (float)columns[i_curSlideTableColumn - 1]["width"] * curSlideTblWight;
                         curSlideTable.Columns[i_curSlideTableColumn].Width = colWidth;
 
                         fullTable.Rows[1].Cells[i_curSlideTableColumn].Shape.TextFrame.TextRange.Copy();
@@ -832,7 +830,7 @@ namespace OfficeExport
             {
                 // Bold pairs are all handled before any italic pair. A tag without its partner is
                 // left in the text as it stands.
-                if (((textRange.Text.IndexOf("<b>") >= 0)) && ((textRange.Text.IndexOf("</b>") >= 0)))
+                if (textRange.Text.IndexOf("<b>") >= 0 && textRange.Text.IndexOf("</b>") >= 0)
                 {
                     int start = textRange.Text.IndexOf("<b>");
                     textRange.Text = textRange.Text.Remove(start, 3);
@@ -843,7 +841,7 @@ namespace OfficeExport
                     // gives start 1 and end 3, so Characters(2, 2) covers "xy".
                     boldTextArr.Add(new int[] { start + 1, end - start });
                 }
-                else if (((textRange.Text.IndexOf("<i>") >= 0)) && ((textRange.Text.IndexOf("</i>") >= 0)))
+                else if (textRange.Text.IndexOf("<i>") >= 0 && textRange.Text.IndexOf("</i>") >= 0)
                 {
                     int start = textRange.Text.IndexOf("<i>");
                     textRange.Text = textRange.Text.Remove(start, 3);
